@@ -330,6 +330,72 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
     {
         _activeResponseMailItem = mailItem;
         _activeEmailBcc = new ActiveEmailBcc();
+        ((ItemEvents_10_Event)mailItem).PropertyChange += MailItemOnPropertyChange;
+    }
+
+    /// <summary>
+    /// Detaching first keeps the handlers attached once when the same mail is selected again.
+    /// </summary>
+    private void SetActiveEmail(MailItem mailItem)
+    {
+        _activeMailItem = mailItem;
+        var itemEvents = (ItemEvents_10_Event)mailItem;
+        itemEvents.Reply -= MailItemOnReply;
+        itemEvents.ReplyAll -= MailItemOnReplyAll;
+        itemEvents.Forward -= MailItemOnForward;
+        itemEvents.Reply += MailItemOnReply;
+        itemEvents.ReplyAll += MailItemOnReplyAll;
+        itemEvents.Forward += MailItemOnForward;
+    }
+
+    /// <summary>
+    /// The conversation email set by the page goes in BCC; the reply goes out from the group the
+    /// selected mail was received for when the page asks for it, else from the default reply address.
+    /// </summary>
+    private void SetEmailAddresses(object response)
+    {
+        var mailItem = (MailItem)response;
+        SetActiveResponseMailItem(mailItem);
+
+        if (_bridge.ConversationEmail is { } conversationEmail)
+        {
+            var recipient = mailItem.Recipients.Add(conversationEmail);
+            recipient.Type = (int)OlMailRecipientType.olBCC;
+            recipient.Resolve();
+            _activeEmailBcc.SetFilledBccValue(conversationEmail, true);
+        }
+
+        if (_bridge.PageData is { ReplyGroupWithGroupMail: true } && _activeMailAddress is not null && _groupEmailAddressNames.ContainsKey(_activeMailAddress))
+        {
+            SetSentOnBehalfOf(mailItem, _activeMailAddress);
+            return;
+        }
+
+        SetSentOnBehalfOf(mailItem, _bridge.PageData?.DefaultReplyMail);
+    }
+
+    /// <summary>
+    /// New mail and forwards go out from the default reply address when the page has set one.
+    /// </summary>
+    private void SetDefaultEmailAddresses(object item)
+    {
+        var mailItem = (MailItem)item;
+        SetActiveResponseMailItem(mailItem);
+        SetSentOnBehalfOf(mailItem, _bridge.PageData?.DefaultReplyMail);
+    }
+
+    /// <summary>
+    /// A group is set by its display name, any other address as it is; Outlook then raises
+    /// PropertyChange("SentOnBehalfOfName").
+    /// </summary>
+    private void SetSentOnBehalfOf(MailItem mailItem, string? email)
+    {
+        if (string.IsNullOrEmpty(email))
+        {
+            return;
+        }
+
+        mailItem.SentOnBehalfOfName = _groupEmailAddressNames.TryGetValue(email!, out var name) ? name : email;
     }
 
     /// <summary>
