@@ -395,7 +395,7 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
             return;
         }
 
-        mailItem.SentOnBehalfOfName = _groupEmailAddressNames.TryGetValue(email!, out var name) ? name : email;
+        mailItem.SentOnBehalfOfName = _groupEmailAddressNames.TryGetValue(email!, out var name) ? name : email!;
     }
 
     /// <summary>

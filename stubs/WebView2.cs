@@ -12,16 +12,9 @@ namespace Microsoft.Web.WebView2.Core
 {
     public class CoreWebView2Environment
     {
-        private CoreWebView2Environment(string? userDataFolder)
-        {
-            UserDataFolder = userDataFolder;
-        }
-
-        public string? UserDataFolder { get; }
-
         public static Task<CoreWebView2Environment> CreateAsync(string? browserExecutableFolder = null, string? userDataFolder = null)
         {
-            return Task.FromResult(new CoreWebView2Environment(userDataFolder));
+            return Task.FromResult(new CoreWebView2Environment());
         }
     }
 
