@@ -324,7 +324,8 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
     }
 
     /// <summary>
-    /// Starting a new response forgets which BCC value was filled for the previous one.
+    /// Starting a new response forgets which BCC value was filled for the previous one; the new
+    /// response's From changes are followed from here on.
     /// </summary>
     private void SetActiveResponseMailItem(MailItem mailItem)
     {
@@ -365,13 +366,8 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
             _activeEmailBcc.SetFilledBccValue(conversationEmail, true);
         }
 
-        if (_bridge.PageData is { ReplyGroupWithGroupMail: true } && _activeMailAddress is not null && _groupEmailAddressNames.ContainsKey(_activeMailAddress))
-        {
-            SetSentOnBehalfOf(mailItem, _activeMailAddress);
-            return;
-        }
-
-        SetSentOnBehalfOf(mailItem, _bridge.PageData?.DefaultReplyMail);
+        var replyFromGroup = _bridge.PageData is { ReplyGroupWithGroupMail: true } && _activeMailAddress is not null && _groupEmailAddressNames.ContainsKey(_activeMailAddress);
+        SetSentOnBehalfOf(mailItem, replyFromGroup ? _activeMailAddress : _bridge.PageData?.DefaultReplyMail);
     }
 
     /// <summary>
