@@ -129,7 +129,7 @@ public static class Program
         var bridge = _webView.CoreWebView2!.HostObjects["bridge"];
         var method = bridge.GetType().GetMethod(call[0]);
         var parameters = method?.GetParameters() ?? Array.Empty<System.Reflection.ParameterInfo>();
-        var values = parameters.Length == 0 ? Array.Empty<string>() : call.Length > 1 ? call[1].Split(new[] { ' ' }, parameters.Length) : Array.Empty<string>();
+        var values = call.Length > 1 ? call[1].Split(new[] { ' ' }, parameters.Length) : Array.Empty<string>();
         if (method == null || values.Length != parameters.Length)
         {
             return Usage;
