@@ -168,8 +168,8 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
     }
 
     /// <summary>
-    /// Duplicate entries in GroupEmails, or two groups resolving to one Exchange address, make Add
-    /// throw and stop the rebuild partway.
+    /// Duplicate entries in GroupEmails keep one entry; when two groups resolve to one Exchange
+    /// address, the later group is the one matched to it.
     /// </summary>
     private void BridgeOnPageDataSet(object? sender, EventArgs e)
     {
@@ -188,9 +188,9 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
                 continue;
             }
 
-            _groupEmailAddressLdapMatchDictionary.Add(addressEntry.Address, retrievedEmail);
-            _groupEmailAddressLdapReverseMatchDictionary.Add(retrievedEmail, addressEntry.Address);
-            _groupEmailAddressNames.Add(retrievedEmail, addressEntry.Name);
+            _groupEmailAddressLdapMatchDictionary[addressEntry.Address] = retrievedEmail;
+            _groupEmailAddressLdapReverseMatchDictionary[retrievedEmail] = addressEntry.Address;
+            _groupEmailAddressNames[retrievedEmail] = addressEntry.Name;
         }
     }
 

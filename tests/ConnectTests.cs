@@ -118,6 +118,17 @@ public class ConnectTests
     }
 
     [Fact]
+    public void A_group_listed_twice_leaves_the_groups_after_it_mapped()
+    {
+        _outlook.Session.AddExchangeEntry("sales@contoso.com", "Sales");
+        _bridge.SetPageData("{\"groupEmails\":[\"support@contoso.com\",\"support@contoso.com\",\"sales@contoso.com\"],\"replyGroupWithGroupMail\":true}");
+        var mail = ReceivedMail("sales@contoso.com");
+        Select(mail);
+
+        Assert.Equal("Sales", mail.Reply().SentOnBehalfOfName);
+    }
+
+    [Fact]
     public void Clearing_the_from_takes_the_group_bcc_out()
     {
         var response = ReplyToGroupMail(false);
