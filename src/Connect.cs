@@ -420,9 +420,9 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
             return;
         }
 
-        var recipient2 = recipients.Add(emailAddressEntryLdap);
-        recipient2.Type = (int)OlMailRecipientType.olBCC;
-        recipient2.Resolve();
+        var bccRecipient = recipients.Add(emailAddressEntryLdap);
+        bccRecipient.Type = (int)OlMailRecipientType.olBCC;
+        bccRecipient.Resolve();
         _activeEmailBcc.SetFilledBccValue(emailAddressEntryLdap, false);
     }
 
