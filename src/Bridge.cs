@@ -54,11 +54,11 @@ public class Bridge
         OnSetSidePanelClosedState?.Invoke(this, new SetSidePanelClosedStateEventArgs(isClosed));
     }
 
-    public event EventHandler? OnSwitchSidePanelSate;
+    public event EventHandler? OnSwitchSidePanelState;
 
     public void SwitchSidePanelState()
     {
-        OnSwitchSidePanelSate?.Invoke(this, EventArgs.Empty);
+        OnSwitchSidePanelState?.Invoke(this, EventArgs.Empty);
     }
 
     public event EventHandler<OpenConversationEventArgs>? OpenConversation;

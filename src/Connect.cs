@@ -159,7 +159,7 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
         _bridge.PageDataSet += BridgeOnPageDataSet;
         _bridge.OnSetSidePanelClosedState += BridgeOnOnSetSidePanelClosedState;
         _bridge.SearchEmail += BridgeOnSearchEmail;
-        _bridge.OnSwitchSidePanelSate += BridgeOnOnSwitchSidePanelSate;
+        _bridge.OnSwitchSidePanelState += BridgeOnOnSwitchSidePanelState;
 
         _inspectors = _application.Inspectors;
         _currentExplorer = _application.ActiveExplorer();
@@ -499,7 +499,7 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
         return recipient.AddressEntry;
     }
 
-    private void BridgeOnOnSwitchSidePanelSate(object? sender, EventArgs e)
+    private void BridgeOnOnSwitchSidePanelState(object? sender, EventArgs e)
     {
         _taskPane.Visible = !_taskPane.Visible;
     }
