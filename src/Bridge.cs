@@ -37,14 +37,12 @@ public class Bridge
     /// </summary>
     public string InitiateAuthentication()
     {
-        var token = authenticationService.GetAccessTokenInteractive();
-        return token.Result;
+        return authenticationService.GetAccessTokenInteractive().Result;
     }
 
     public string GetAccessToken()
     {
-        var token = authenticationService.GetAccessTokenSilent();
-        return token.Result;
+        return authenticationService.GetAccessTokenSilent().Result;
     }
 
     public event EventHandler<SetSidePanelClosedStateEventArgs>? OnSetSidePanelClosedState;
@@ -116,7 +114,7 @@ public class Bridge
     /// </summary>
     public void RemoveAuthenticatedAccount()
     {
-        var result = authenticationService.RemoveAccounts().Result;
+        _ = authenticationService.RemoveAccounts().Result;
         RefreshPage?.Invoke(this, EventArgs.Empty);
     }
 }
