@@ -90,9 +90,9 @@ public partial class Connect : _IDTExtensibility2, IRibbonExtensibility, ICustom
     private static Assembly? TryLoadFromBaseDirectory(object sender, ResolveEventArgs e)
     {
         var assemblyName = new AssemblyName(e.Name);
-        var resourcePath = Path.Combine(_baseDirectory, $"{assemblyName.Name}.dll");
+        var assemblyPath = Path.Combine(_baseDirectory, $"{assemblyName.Name}.dll");
 
-        return !File.Exists(resourcePath) ? null : Assembly.Load(AssemblyName.GetAssemblyName(resourcePath));
+        return !File.Exists(assemblyPath) ? null : Assembly.Load(AssemblyName.GetAssemblyName(assemblyPath));
     }
 
     public void Initialize(Bridge bridge)
